@@ -61,7 +61,7 @@ public sealed class FlightInstance : INotifyPropertyChanged
     /// </summary>
     public double BlockMinutes => ArriveAbs - DepartAbs;
 
-    private FlightState _state = FlightState.Upcoming;
+    private FlightState _state = FlightState.Waiting;
     public FlightState State
     {
         get => _state;
@@ -167,7 +167,7 @@ public sealed class FlightInstance : INotifyPropertyChanged
     public System.Nullable<System.DateTime> RetryAfterWall { get; set; }
 
     /// <summary>True while the instance has a simulator object to manage.</summary>
-    public bool IsActive => State is >= FlightState.Spawning and <= FlightState.Removing;
+    public bool IsActive => State is >= FlightState.Spawning and <= FlightState.Landed;
 
     public event PropertyChangedEventHandler? PropertyChanged;
     private void OnChanged(string name)
