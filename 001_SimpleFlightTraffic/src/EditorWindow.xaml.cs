@@ -130,6 +130,7 @@ public partial class EditorWindow : Window
                     _ready = true;
                     SendInstalled();
                     SendDeletes();
+                    SendUse();
                     break;
                 case "deleted":
                     _vm.EditorDeletesDone();
@@ -242,6 +243,24 @@ public partial class EditorWindow : Window
             scanning = _vm.IsScanning,
             lines = _vm.Installed.Select(a => a.ToListLine()).ToArray(),
         });
+    }
+
+    /// <summary>An aircraft chosen in the aircraft window, to be selected in the page for a new schedule.</summary>
+    string? _useLine;
+
+    public void UseAircraft(SimpleFlightTraffic.Core.InstalledAircraft aircraft)
+    {
+        _useLine = aircraft.ToListLine();
+        SendUse();
+    }
+
+    /// <summary>Posted once the page is ready; the page selects that aircraft.</summary>
+    void SendUse()
+    {
+        if (!_ready || Web.CoreWebView2 == null || _useLine == null)
+            return;
+        Post(new { type = "useAircraft", line = _useLine });
+        _useLine = null;
     }
 
     void OnVmChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)

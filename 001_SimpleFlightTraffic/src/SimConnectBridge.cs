@@ -419,6 +419,26 @@
       private const double StopConfirmSeconds = 15.0;
       private bool _inFlight;
       private DateTime? _stoppedAt;
+
+      /// <summary>
+      /// A start clears any pending stop and, when the sim wasn't already flying, marks it flying
+      /// from now. A stop only starts the confirmation that Tick finishes.
+      /// </summary>
+      private void SetInFlight(bool flying)
+      {
+          if (!flying)
+          {
+              if (_inFlight)
+                  _stoppedAt ??= DateTime.UtcNow;
+              return;
+          }
+          _stoppedAt = null;
+          if (_inFlight)
+              return;
+          _inFlight = true;
+          _inFlightSince = DateTime.UtcNow;
+          FlightStarted?.Invoke();
+      }
   
       private void OnData(SIMCONNECT_RECV_SIMOBJECT_DATA d)
       {
