@@ -398,7 +398,7 @@ public class TrafficManagerTests
     }
 
     [Fact]
-    public void SetPackage_keeps_the_flights_of_the_schedules_it_keeps()
+    public void SetPackage_keeps_the_flights_of_the_schedules_it_keeps_and_Unload_removes_them_all()
     {
         var f = new Flying(Sample.Json([Sample.Schedule(), Sample.Schedule("G-EFGH")]));
         var kept = f.Spawn("07:41", 1);
@@ -415,6 +415,14 @@ public class TrafficManagerTests
         f.At("07:42");
         Assert.Contains(kept, f.Traffic.Instances);
         Assert.Contains(f.Traffic.Instances, i => i.Registration == "G-NEW" && i.State == FlightState.Spawning);
+
+        // With no package left, everything goes.
+        f.Sim.Take();
+        f.Traffic.Unload();
+        Assert.Equal(["Untrack 1", "Remove 1"], f.Sim.Take());
+        Assert.Equal((0, null), (f.Traffic.Instances.Count, f.Traffic.Package));
+        f.At("07:43");
+        Assert.Empty(f.Traffic.Instances);
     }
 
     [Fact]
