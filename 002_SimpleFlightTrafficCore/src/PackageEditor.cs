@@ -53,7 +53,7 @@ public static class PackageEditor
             // A schedule is identified by its registration plus the origin and departure minute of
             // its first leg, so two schedules for one tail are told apart by where and when they
             // start.
-            JsonNode? leg = schedule?["legs"]?[0];
+            JsonNode? leg = schedule?["legs"]?.AsArray().FirstOrDefault();
             if (schedule == null || leg == null) continue;
             bool sameTail = string.Equals((string?)schedule["registration"], registration, StringComparison.OrdinalIgnoreCase);
             bool sameFrom = string.Equals((string?)leg["from"], from, StringComparison.OrdinalIgnoreCase);

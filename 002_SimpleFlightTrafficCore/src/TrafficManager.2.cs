@@ -410,12 +410,12 @@ public sealed class TrafficManager
             // minutes into a 120-minute block places it at 0.25 along the route.
             double frac = minutesIn / Math.Max(1, fi.BlockMinutes);
             if (frac > 0.95) { fi.Note = "Almost at its destination; not spawned"; return false; }
-            var (pos, hdg) = Geo.Along(fi.Leg.Route, frac);
+            var (pos, along) = Geo.Along(fi.Leg.Route, frac);
             double d = Geo.DistanceNm(user, pos);
             fi.DistanceNm = d;
             if (!force && d > Options.RangeNm) { fi.Note = $"Out of range ({d:0} nm)"; return false; }
             fi.PendingRequest = _sim.CreateEnroute(fi.Title, fi.Registration, fi.Leg.FlightNumberInt,
-                                                   fi.Leg.PlanPathNoExt, hdg);
+                                                   fi.Leg.PlanPathNoExt, along);
             fi.SpawnedEnroute = true;
             fi.Position = pos;
         }

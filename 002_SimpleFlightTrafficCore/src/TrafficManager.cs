@@ -1148,8 +1148,8 @@ public sealed class TrafficManager
             var dest = fi.Leg.Route[fi.Leg.Route.Count - 1];
             double fromDest = Geo.DistanceNm(new GeoPoint(lat, lon), dest);
             // More than 10 nm from the destination, the aircraft stays Airborne with an "On the
-            // ground" note. Step keeps that note, and the log line is written only when the note
-            // first appears.
+            // ground" note. Step keeps that note until a report shows it flying on, and the log
+            // line is written only when the note first appears.
             if (fromDest > 10)
             {
                 if (!fi.Note.StartsWith("On the ground"))
@@ -1164,6 +1164,8 @@ public sealed class TrafficManager
             fi.Note = "Landed at " + fi.Leg.To;
             _log($"{fi.Registration} {fi.Flight}: touched down at {fi.Leg.To}.");
         }
+        else if (fi.State == FlightState.Airborne && fi.Note.StartsWith("On the ground"))
+            fi.Note = AirborneNote(fi);
     }
 
     public bool CancelFlight(FlightInstance fi)

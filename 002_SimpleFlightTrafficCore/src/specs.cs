@@ -44,7 +44,7 @@ public sealed record InstalledAircraft(string Title, string Package, string Cate
     {
         var parts = new List<string>
         {
-            Title,
+            Clean(Title),
             CruiseKt is double kt ? Math.Round(kt).ToString(CultureInfo.InvariantCulture) : "",
             Clean(Manufacturer),
             Clean(ModelText),
