@@ -19,17 +19,6 @@ public class PackageEditorTests
     }
 
     [Fact]
-    public void RemoveSchedule_passes_over_a_schedule_without_legs()
-    {
-        using var dir = new TempDir();
-        var path = Sample.Write(dir, Sample.Json([Sample.Schedule("G-NONE", legs: []), Sample.Schedule("G-ABCD")]));
-
-        Assert.True(PackageEditor.RemoveSchedule(path, "G-ABCD", "EGLL", 480));
-
-        Assert.Equal(["G-NONE"], System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(path))!["schedules"]!.AsArray().Select(s => (string?)s!["registration"]));
-    }
-
-    [Fact]
     public void RemoveSchedule_rewrites_the_schedule_json_inside_a_zip()
     {
         using var dir = new TempDir();

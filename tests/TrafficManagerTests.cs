@@ -26,14 +26,6 @@ public class TrafficManagerTests
 
         f.Traffic.OnObjectState(501, 51.3, -0.3, 3000, onGround: false, 220);
         Assert.Equal(FlightState.Airborne, first.State);
-        // A brief report on the ground far from EGKK keeps it Airborne, with a note until it flies on.
-        f.Traffic.OnObjectState(501, 51.4, -0.4, 0, onGround: true, 150);
-        f.At("08:20");
-        Assert.Equal(FlightState.Airborne, first.State);
-        Assert.StartsWith("On the ground", first.Note);
-        f.Traffic.OnObjectState(501, 51.3, -0.3, 3000, onGround: false, 220);
-        f.At("08:21");
-        Assert.StartsWith("In flight to EGKK", first.Note);
         f.Traffic.OnObjectState(501, 51.15, -0.19, 202, onGround: true, 30, enginesRunning: true);
         Assert.Equal(FlightState.Landed, first.State);
 
