@@ -6,7 +6,7 @@ namespace SimpleFlightTraffic.Core.Tests;
 public class EditorPageTests
 {
     static string EditorScript([CallerFilePath] string here = "") =>
-        File.ReadAllText(Path.Combine(Path.GetDirectoryName(here)!, "..", "001_SimpleFlightTraffic", "editor", "package.js"));
+        File.ReadAllText(Path.Combine(Path.GetDirectoryName(here)!, "..", "SimpleFlightTraffic", "editor", "package.js"));
 
     /// <summary>What the page keeps for a two-leg evening schedule, as the user typed it.</summary>
     const string Model = """
