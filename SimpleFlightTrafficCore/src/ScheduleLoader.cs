@@ -17,7 +17,7 @@ public static class ScheduleLoader
     public static TrafficPackage Load(string path, string extractRoot)
     {
         if (!File.Exists(path)) throw new ScheduleLoadException("File not found: " + path);
-        string receiptPath = path;
+        string jsonPath = path;
         if (path.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
         {
             // A zip is unpacked into a folder named after its full path, and the schedule is read from there.
@@ -33,18 +33,18 @@ public static class ScheduleLoader
             ZipFile.ExtractToDirectory(path, dest);
             // schedule.json may sit in a subfolder, and that folder becomes the base for relative
             // plan paths.
-            receiptPath = Directory.EnumerateFiles(dest, "schedule.json", SearchOption.AllDirectories).FirstOrDefault()
+            jsonPath = Directory.EnumerateFiles(dest, "schedule.json", SearchOption.AllDirectories).FirstOrDefault()
                 ?? throw new ScheduleLoadException("That zip has no schedule.json. Ask for it to be exported again with Export .zip in Build flights.");
         }
         ScheduleFile? file;
-        try { file = JsonSerializer.Deserialize<ScheduleFile>(File.ReadAllText(receiptPath)); }
+        try { file = JsonSerializer.Deserialize<ScheduleFile>(File.ReadAllText(jsonPath)); }
         catch (JsonException e) { throw new ScheduleLoadException("schedule.json can't be read: " + e.Message); }
         if (file == null || file.Format != "simple-traffic-schedule")
             throw new ScheduleLoadException("This isn't a Simple Flight Traffic schedule.json.");
         // Any version of 1 or lower is accepted.
         if (file.Version > 1)
             throw new ScheduleLoadException($"schedule.json version {file.Version} is newer than this app understands. Please update Simple Flight Traffic.");
-        return Resolve(file, Path.GetDirectoryName(Path.GetFullPath(receiptPath))!);
+        return Resolve(file, Path.GetDirectoryName(Path.GetFullPath(jsonPath))!);
     }
 
     /// <summary>
