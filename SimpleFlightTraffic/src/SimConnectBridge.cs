@@ -376,8 +376,8 @@
           // instead.
           sc.AddToDataDefinition(Def.Waypoints, "AI WAYPOINT LIST", "number", SIMCONNECT_DATATYPE.WAYPOINT, 0.0f, SimConnectClient.SIMCONNECT_UNUSED);
   
-          // Position and time of the user aircraft arrive once per second under request id 1,
-          // which OnData matches.
+          // Position and time of the user aircraft arrive once per second under Req.User, which
+          // OnData matches.
           sc.RequestDataOnSimObject(Req.User, Def.User, SimConnectClient.SIMCONNECT_OBJECT_ID_USER,
               SIMCONNECT_PERIOD.SECOND, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0);
           sc.SubscribeToSystemEvent(Evt.ObjectRemoved, "ObjectRemoved");
@@ -442,9 +442,9 @@
   
       private void OnData(SIMCONNECT_RECV_SIMOBJECT_DATA d)
       {
-          // Request 1 is Req.User. An id like 10,005 is a tracking reply and 3,000,000,042 is an
-          // ATC read; action and list ids match nothing and are dropped.
-          if (d.dwRequestID == 1)
+          // An id like 10,005 is a tracking reply and 3,000,000,042 is an ATC read; action and
+          // list ids match nothing and are dropped.
+          if (d.dwRequestID == (uint)Req.User)
               UserUpdated?.Invoke((UserData)d.dwData[0]);
           else if (d.dwRequestID is >= TrackBase and < ActionBase)
               AiUpdated?.Invoke(d.dwObjectID, (AiData)d.dwData[0]);
