@@ -11,6 +11,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using SimpleFlightTraffic.Core;
 
 namespace SimpleFlightTraffic;
 
@@ -21,10 +22,10 @@ namespace SimpleFlightTraffic;
 public partial class AircraftWindow : Window
 {
     MainViewModel _vm;
-    System.Action<SimpleFlightTraffic.Core.InstalledAircraft> _use;
+    Action<InstalledAircraft> _use;
     ICollectionView? _view;
 
-    public AircraftWindow(MainViewModel vm, System.Action<SimpleFlightTraffic.Core.InstalledAircraft> use)
+    public AircraftWindow(MainViewModel vm, Action<InstalledAircraft> use)
     {
         InitializeComponent();
         _vm = vm;
@@ -61,12 +62,12 @@ public partial class AircraftWindow : Window
         // Empty entries are dropped, so a blank box gives no words, All over nothing is true, and
         // every aircraft shows. With "cessna 172", a row stays only if both words appear, each in
         // any of the four fields, ignoring case.
-        var words = Search.Text.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
-        _view.Filter = o => o is SimpleFlightTraffic.Core.InstalledAircraft a && words.All(w =>
-            a.Title.Contains(w, System.StringComparison.OrdinalIgnoreCase)
-            || a.Package.Contains(w, System.StringComparison.OrdinalIgnoreCase)
-            || a.MakeModel.Contains(w, System.StringComparison.OrdinalIgnoreCase)
-            || a.Engine.Contains(w, System.StringComparison.OrdinalIgnoreCase));
+        var words = Search.Text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        _view.Filter = o => o is InstalledAircraft a && words.All(w =>
+            a.Title.Contains(w, StringComparison.OrdinalIgnoreCase)
+            || a.Package.Contains(w, StringComparison.OrdinalIgnoreCase)
+            || a.MakeModel.Contains(w, StringComparison.OrdinalIgnoreCase)
+            || a.Engine.Contains(w, StringComparison.OrdinalIgnoreCase));
         _view.Refresh();
         // Counts the rows left after filtering, giving "3 of 120 titles" when the filter hides
         // some and "120 titles" when it hides none.
@@ -84,8 +85,8 @@ public partial class AircraftWindow : Window
         ApplyFilter();
     }
 
-    SimpleFlightTraffic.Core.InstalledAircraft? Selected =>
-        AircraftList.SelectedItem as SimpleFlightTraffic.Core.InstalledAircraft;
+    InstalledAircraft? Selected =>
+        AircraftList.SelectedItem as InstalledAircraft;
 
     void CopyTitle_Click(object sender, RoutedEventArgs e) => CopySelected();
 
@@ -137,7 +138,7 @@ public partial class AircraftWindow : Window
             return;
         // The case-insensitive check keeps the same folder from being added twice with different
         // casing, and settings are saved only when the list actually changes.
-        if (!_vm.Settings.ExtraAircraftFolders.Contains(dialog.FolderName, System.StringComparer.OrdinalIgnoreCase))
+        if (!_vm.Settings.ExtraAircraftFolders.Contains(dialog.FolderName, StringComparer.OrdinalIgnoreCase))
         {
             _vm.Settings.ExtraAircraftFolders.Add(dialog.FolderName);
             _vm.Settings.Save();

@@ -27,7 +27,7 @@ public partial class App : Application
         try
         {
             Directory.CreateDirectory(AppSettings.Folder);
-            File.AppendAllText(path, $"[{System.DateTime.Now:yyyy-MM-dd HH:mm:ss}] {e.Exception}{System.Environment.NewLine}{System.Environment.NewLine}");
+            File.AppendAllText(path, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {e.Exception}{Environment.NewLine}{Environment.NewLine}");
         }
         catch { }
 

@@ -27,12 +27,12 @@ public sealed class AppSettings
     /// data.
     /// </summary>
     public static string Folder =>
-        Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "SimpleFlightTraffic");
 
     /// <summary>Per-user folder that holds packages.</summary>
     public static string PackagesFolder =>
-        Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "SimpleFlightTraffic", "Packages");
 
     static string FilePath => Path.Combine(Folder, "settings.json");

@@ -60,7 +60,7 @@ public partial class EditorWindow : Window
 
     /// <summary>Where built .zip files are written before being handed to the loader.</summary>
     public static string BuiltFolder => Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "SimpleFlightTraffic", "Built");
 
     async Task InitAsync()
@@ -77,7 +77,7 @@ public partial class EditorWindow : Window
             // A per-user data folder for WebView2, so nothing is written under Program Files and two
             // users on the same PC don't share a profile.
             var dataDir = Path.Combine(
-                System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "SimpleFlightTraffic", "WebView2");
             // A null browser folder makes WebView2 use the installed runtime, and dataDir holds
             // the profile.
@@ -173,7 +173,7 @@ public partial class EditorWindow : Window
         Directory.CreateDirectory(BuiltFolder);
         var dest = Path.Combine(BuiltFolder, safe + ".zip");
         // FromBase64String throws on invalid input, and OnMessage reports that to the page.
-        File.WriteAllBytes(dest, System.Convert.FromBase64String(base64));
+        File.WriteAllBytes(dest, Convert.FromBase64String(base64));
 
         // The callback's bool alone decides which message the page gets.
         var loaded = _fly(dest);
@@ -202,7 +202,7 @@ public partial class EditorWindow : Window
         // The case-insensitive check prevents duplicate folders, and settings are saved only on a
         // change.
         if (!_vm.Settings.ExtraAircraftFolders.Contains(dialog.FolderName,
-                System.StringComparer.OrdinalIgnoreCase))
+                StringComparer.OrdinalIgnoreCase))
         {
             _vm.Settings.ExtraAircraftFolders.Add(dialog.FolderName);
             _vm.Settings.Save();

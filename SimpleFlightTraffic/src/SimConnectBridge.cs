@@ -289,7 +289,7 @@
           {
               _sc = new SimConnectClient("Simple Flight Traffic", hwnd, WM_USER_SIMCONNECT, null, 0);
           }
-          catch (System.Runtime.InteropServices.COMException)
+          catch (COMException)
           {
               _sc = null;
               return false;
@@ -505,7 +505,7 @@
               // lost link.
               _sc?.ReceiveMessage();
           }
-          catch (System.Runtime.InteropServices.COMException)
+          catch (COMException)
           {
               Log?.Invoke("Lost the connection to the simulator.");
               Close();
@@ -677,7 +677,7 @@
           if (handler is not null)
           {
               var mi = typeof(SimConnectBridge).GetMethod(nameof(OnSimListPart),
-                  System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+                  BindingFlags.Instance | BindingFlags.NonPublic)!;
               // With throwOnBindFailure false, this yields null when OnSimListPart can't match the
               // event's handler signature, and then no list ever arrives.
               Delegate? d = Delegate.CreateDelegate(handler, this, mi, false);
@@ -953,7 +953,7 @@
       /// SimConnect calls throw COMException when the link dies or a value is out of range, and reflected calls
       /// can throw argument or conversion errors. Never let those crash the process: log them and drop this attempt.
       /// </summary>
-      private void Guard(System.Action call)
+      private void Guard(Action call)
       {
           // Does nothing while disconnected, so every wrapped call quietly becomes a no-op.
           if (_sc is null)
@@ -962,7 +962,7 @@
           {
               call();
           }
-          catch (System.Runtime.InteropServices.COMException ex)
+          catch (COMException ex)
           {
               Log?.Invoke("SimConnect call failed: " + ex.Message);
           }

@@ -116,20 +116,20 @@ public sealed class FlightInstance : INotifyPropertyChanged
     public List<AiWaypoint>? HeliRoute { get; set; }
 
     /// <summary>Wall time a helicopter began hovering before departure; null when not holding.</summary>
-    public System.DateTime? HoverSinceWall { get; set; }
+    public DateTime? HoverSinceWall { get; set; }
 
     /// <summary>Set once the hovering helicopter was nudged.</summary>
     public bool HoverNudged { get; set; }
 
     /// <summary>Wall time the helicopter was seen over its destination.</summary>
-    public System.DateTime? OverDestWall { get; set; }
+    public DateTime? OverDestWall { get; set; }
 
     /// <summary>Set once the instance has turned around.</summary>
     public bool TurnedAround { get; set; }
 
-    public System.Nullable<System.DateTime> PlanGivenWall { get; set; }
+    public DateTime? PlanGivenWall { get; set; }
 
-    public System.Nullable<System.DateTime> LandedWall { get; set; }
+    public DateTime? LandedWall { get; set; }
 
     public GeoPoint Position { get; set; }
 
@@ -146,7 +146,7 @@ public sealed class FlightInstance : INotifyPropertyChanged
     public bool OnGround { get; set; } = true;
 
     /// <summary>Wall time the object was last seen still on the ground.</summary>
-    public System.Nullable<System.DateTime> StillSinceWall { get; set; }
+    public DateTime? StillSinceWall { get; set; }
 
     /// <summary>True while the sampled object reports its engines running.</summary>
     public bool EnginesRunning { get; set; }
@@ -155,7 +155,7 @@ public sealed class FlightInstance : INotifyPropertyChanged
     public bool SeenEnginesRunning { get; set; }
 
     /// <summary>Wall time the object was seen at its arrival gate.</summary>
-    public System.Nullable<System.DateTime> AtGateWall { get; set; }
+    public DateTime? AtGateWall { get; set; }
 
     /// <summary>Times the object was removed from the sim.</summary>
     public int SimRemovals { get; set; }
@@ -164,7 +164,7 @@ public sealed class FlightInstance : INotifyPropertyChanged
     public int FailedSpawns { get; set; }
 
     /// <summary>Wall time before which creation is not retried.</summary>
-    public System.Nullable<System.DateTime> RetryAfterWall { get; set; }
+    public DateTime? RetryAfterWall { get; set; }
 
     /// <summary>True while the instance has a simulator object to manage.</summary>
     public bool IsActive => State is >= FlightState.Spawning and <= FlightState.Landed;
