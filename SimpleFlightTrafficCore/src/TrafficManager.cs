@@ -1323,7 +1323,7 @@ public sealed class TrafficManager
         if (cruise <= 0 || cruise > 10000) return ground + 1500;
         // A set cruise altitude is kept between 500 and 3000 ft above that ground. For example,
         // elevations 200 and 800 with a cruise of 1000 give 1300.
-        return Math.Clamp((double)cruise, ground + 500, ground + 3000);
+        return Math.Clamp(cruise, ground + 500, ground + 3000);
     }
 
     /// <summary>
