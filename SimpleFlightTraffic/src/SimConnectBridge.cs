@@ -85,11 +85,11 @@
       /// One counter shared by create, flight-plan and remove requests; it only ever increases,
       /// even across reconnects.
       /// </summary>
-      private uint _nextAction = 1_000_000;
+      private uint _nextAction = ActionBase;
       /// <summary>
       /// Cycles through [TrackBase, ActionBase) so tracking ids never collide with action ids.
       /// </summary>
-      private uint _nextTrack = 10_000;
+      private uint _nextTrack = TrackBase;
       private const uint TrackBase = 10_000;
       private const uint ActionBase = 1_000_000;
       /// <summary>
