@@ -252,7 +252,7 @@ public sealed class TrafficManager
         Schedule? first = null;
         Leg? firstLeg = null;
         double firstDep = 0;
-        bool firstOnScreen = false;
+        bool firstInRange = false;
         foreach (var s in _pkg.Schedules)
         {
             var period = s.PeriodMinutes;
@@ -273,12 +273,12 @@ public sealed class TrafficManager
                     if (dep < now) continue;
                     anyFuture = true;
                     var origin = _pkg.Airports[leg.From];
-                    var onScreen = Geo.DistanceNm(user, new GeoPoint(origin.Lat, origin.Lon)) <= Options.RangeNm;
+                    var inRange = Geo.DistanceNm(user, new GeoPoint(origin.Lat, origin.Lon)) <= Options.RangeNm;
                     // A leg from an in-range airport beats any out-of-range leg. Between legs with
                     // equal range status, the earlier departure wins.
-                    if (first is null || (onScreen && !firstOnScreen) || (onScreen == firstOnScreen && dep < firstDep))
+                    if (first is null || (inRange && !firstInRange) || (inRange == firstInRange && dep < firstDep))
                     {
-                        first = s; firstLeg = leg; firstDep = dep; firstOnScreen = onScreen;
+                        first = s; firstLeg = leg; firstDep = dep; firstInRange = inRange;
                     }
                 }
                 // Only the first flying cycle that has a future leg counts for each schedule,
@@ -294,7 +294,7 @@ public sealed class TrafficManager
         SetOffset(firstDep - (now + inMinutes), "Schedule restarted");
         var desc = $"{first.Registration} {firstLeg.FlightNumber} from {firstLeg.From}";
         _log($"Start now: {desc} leaves in {inMinutes:0} minutes. The rest of the schedule follows from there."
-            + (firstOnScreen ? "" : " Note: " + firstLeg.From + " is out of range, so it won't appear until you are closer."));
+            + (firstInRange ? "" : " Note: " + firstLeg.From + " is out of range, so it won't appear until you are closer."));
         return desc;
     }
 
